@@ -3,7 +3,7 @@ using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 
-internal static class Launcher
+internal static class Program
 {
     internal const string MutexName = @"Local\SilentFallGodotUpdate";
 

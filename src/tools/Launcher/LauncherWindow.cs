@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Launcher;
 
 internal sealed class LauncherWindow : Form {
     private const string Feed = "https://files.game-vendor.example/silentfall/";

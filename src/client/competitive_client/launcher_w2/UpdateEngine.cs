@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Launcher;
 
 internal sealed class UpdateEngine : IDisposable
 {
