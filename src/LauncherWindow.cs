@@ -62,7 +62,6 @@ internal sealed class LauncherWindow : Form {
 
     private async Task CheckForUpdate(UpdateEngine updater, string game, bool writable) {
         Progress<int> progress = null;
-        Action<int> reportProgress = null;
         string[] packs = null;
         SetStatus("Buscando actualizaciones de Silent Fall.");
         Release release = null;
@@ -90,7 +89,7 @@ internal sealed class LauncherWindow : Form {
         }
         Log("Release " + release.version + " (runtime " + release.runtime + ") found.");
         try {
-            progress = new Progress<int>(reportProgress = percent => this.progress.Value = percent);
+            progress = new Progress<int>(percent => this.progress.Value = percent);
             if (!writable || updater.RequiresInstaller(release, "4.7.2-r7")) {
                 SetStatus("Descargando el instalador obligatorio de Silent Fall " + release.version + ".");
                 var installerPath = Path.Combine(Path.GetTempPath(), "silentfall-" + Guid.NewGuid().ToString("N") + ".exe");
