@@ -173,12 +173,12 @@ internal sealed class LauncherWindow : Form {
 
     private Process StartGame(string game, string version, bool probe, bool offline = false) {
         Log("Starting " + game + " as version \"" + (offline ? "" : version) + "\"" + (offline ? " with --offline-only" : "") + (probe ? " for the launch probe" : "") + ".");
-        var arguments = new ProcessStartInfo(game) { WorkingDirectory = gameDirectory, UseShellExecute = false };
-        arguments.EnvironmentVariables["SILENTFALL_CLIENT_VERSION"] = offline ? "" : version;
-        if (offline) arguments.Arguments = "-- --offline-only";
-        if (probe) arguments.EnvironmentVariables["SILENTFALL_UPDATE_PROBE"] = "1";
-        else arguments.EnvironmentVariables.Remove("SILENTFALL_UPDATE_PROBE");
-        return Process.Start(arguments);
+        var startInfo = new ProcessStartInfo(game) { WorkingDirectory = gameDirectory, UseShellExecute = false };
+        startInfo.EnvironmentVariables["SILENTFALL_CLIENT_VERSION"] = offline ? "" : version;
+        if (offline) startInfo.Arguments = "-- --offline-only";
+        if (probe) startInfo.EnvironmentVariables["SILENTFALL_UPDATE_PROBE"] = "1";
+        else startInfo.EnvironmentVariables.Remove("SILENTFALL_UPDATE_PROBE");
+        return Process.Start(startInfo);
     }
 
     private static bool GameIsRunning(string path) {
